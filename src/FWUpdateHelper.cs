@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using ConverterFWTool.Loading_Page.Loading_Page.MaskLayer_Custom_Control_Library;
 using System.Threading.Tasks;
 
 namespace ConverterFWTool

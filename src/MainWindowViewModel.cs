@@ -49,27 +49,27 @@ namespace ConverterFWTool
         {
             this.mainWindow = mainWindow;
 
-            StartCommand = new RelayCommand((o) =>
+            StartCommand = new ActionCommand((o) =>
             {
                 StartAction();
             });
 
-            CloseCommand = new RelayCommand((o) =>
+            CloseCommand = new ActionCommand((o) =>
             {
                 CloseAction();
             });
 
-            UpdateCommand = new RelayCommand((o) =>
+            UpdateCommand = new ActionCommand((o) =>
             {
                 UpdateAction();
             });
 
-            RetryCheckCommand = new RelayCommand((o) =>
+            RetryCheckCommand = new ActionCommand((o) =>
             {
                 RetryCheckAction();
             });
 
-            RetryUpdateCommand = new RelayCommand((o) =>
+            RetryUpdateCommand = new ActionCommand((o) =>
             {
                 RetryUpdateAction();
             });
@@ -123,7 +123,7 @@ namespace ConverterFWTool
                 {
                     strCurrentVersion = strFWVersion;
 
-                    if (checkFW_Result == FWUpdateHelper.CheckFW_Result.NeedUpdate)
+                    if (checkFW_Result == FWUpdateHelper.CheckFW_Result.NeedToUpdate)
                     {
                         mainWindow.SetProgramState(ProgramState.updateRequired);
                     }
