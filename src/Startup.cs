@@ -77,6 +77,27 @@ namespace ConverterFWTool
 
             try
             {
+                m_strModulePath = System.AppDomain.CurrentDomain.BaseDirectory;
+
+                // Each level is created in turn; CreateDirectory does nothing when the folder
+                // already exists.
+                m_strProgramDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create);
+                m_strProgramDataFolder += @"\HTC";
+                Directory.CreateDirectory(m_strProgramDataFolder);
+                m_strProgramDataFolder += @"\ViveSoftware";
+                Directory.CreateDirectory(m_strProgramDataFolder);
+                m_strProgramDataFolder += @"\ViveHub";
+                Directory.CreateDirectory(m_strProgramDataFolder);
+
+                m_strLogFolder = Path.Combine(m_strProgramDataFolder, APP_NAME);
+                Directory.CreateDirectory(m_strLogFolder);
+                m_strLogFolder = Path.Combine(m_strLogFolder, "Log");
+                Directory.CreateDirectory(m_strLogFolder);
+
+                // The timestamp down to the second gives each run its own log file, for example
+                // Log_20240105_093012.txt.
+                m_strLogFile = Path.Combine(m_strLogFolder, "Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt");
+
                 var strResourceString = "/ConverterFWTool;component/Lang/en.xaml";
                 langRdDefault = Application.LoadComponent(new Uri(strResourceString, UriKind.Relative)) as ResourceDictionary;
 
@@ -105,27 +126,6 @@ namespace ConverterFWTool
                 {
                     bLatinLanguage = false;
                 }
-
-                m_strModulePath = System.AppDomain.CurrentDomain.BaseDirectory;
-
-                // Each level is created in turn; CreateDirectory does nothing when the folder
-                // already exists.
-                m_strProgramDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create);
-                m_strProgramDataFolder += @"\HTC";
-                Directory.CreateDirectory(m_strProgramDataFolder);
-                m_strProgramDataFolder += @"\ViveSoftware";
-                Directory.CreateDirectory(m_strProgramDataFolder);
-                m_strProgramDataFolder += @"\ViveHub";
-                Directory.CreateDirectory(m_strProgramDataFolder);
-
-                m_strLogFolder = Path.Combine(m_strProgramDataFolder, APP_NAME);
-                Directory.CreateDirectory(m_strLogFolder);
-                m_strLogFolder = Path.Combine(m_strLogFolder, "Log");
-                Directory.CreateDirectory(m_strLogFolder);
-
-                // The timestamp down to the second gives each run its own log file, for example
-                // Log_20240105_093012.txt.
-                m_strLogFile = Path.Combine(m_strLogFolder, "Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt");
 
                 // This points into the per-user temp folder, not the ProgramData tree built above.
                 m_strConfigFile = Path.Combine(m_strTempDirectory, "WSKUpdateTool", "Bin", "Version.ini");
