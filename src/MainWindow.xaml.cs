@@ -54,6 +54,8 @@ namespace ConverterFWTool
 
                 mainWindowViewModel = new MainWindowViewModel(this);
                 this.DataContext = mainWindowViewModel;
+                // programState already holds start, so its setter would not apply the start screen.
+                SetProgramState(ProgramState.start);
 
                 //替代MahApps loading icon
                 BitmapImage bitmapImage = this.FindResource("Gif_Processing") as BitmapImage;
