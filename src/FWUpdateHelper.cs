@@ -167,8 +167,16 @@ namespace ConverterFWTool
                                 // result stays GeneralFailed and that is what gets reported.
                                 int nCurrentVersion = Convert.ToInt32(version, 16);
                                 int nTargetVersion = Convert.ToInt32(m_TargetVersion, 16);
-                                checkFW_Result = CheckFW_Result.NeedToUpdate;
-                                WriteLogSimple("Check result: Need To Update");
+                                if (nCurrentVersion == nTargetVersion)
+                                {
+                                    checkFW_Result = CheckFW_Result.SameVersion;
+                                    WriteLogSimple("Check result: Same Version");
+                                }
+                                else
+                                {
+                                    checkFW_Result = CheckFW_Result.NeedToUpdate;
+                                    WriteLogSimple("Check result: Need To Update");
+                                }
                             }
                             catch (Exception ex)
                             {
