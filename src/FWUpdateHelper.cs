@@ -286,6 +286,8 @@ namespace ConverterFWTool
                 if (process != null)
                 {
                     MainWindow.AddToolsProccess(process.Id);
+                    // The view model runs its fake progress until the tool reports real progress.
+                    FWUpdatingStatusEvent?.Invoke(nProgress, false, /* bResult = */ false, /* bStartFake = */ true);
                     process.WaitForExit();
                     
                     WriteLogSimple(string.Format("Update ExitCode: {0}", process.ExitCode));
