@@ -153,7 +153,8 @@ namespace ConverterFWTool
             {
                 Console.WriteLine("End: ConverterFWTool -check");
                 WriteLogSimple("Console WriteLine: End: ConverterFWTool -check");
-                CloseApp();
+                // This runs on a worker thread, and CloseApp touches the window.
+                this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => CloseApp()));
             }
         }
 
