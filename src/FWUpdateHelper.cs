@@ -239,10 +239,10 @@ namespace ConverterFWTool
                 Process process = Process.Start(procStartInfo);
 
                 // This loop retries until the tool has created the subkey, since it can only be
-                // watched once it exists.
+                // watched once it exists, and gives up once the update has finished.
                 var updateMonitor = Task.Run(() =>
                 {
-                    while (false == bStartMonitorProgress)
+                    while (false == bStartMonitorProgress && false == bUpdateFinish)
                     {
                         using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSubRegPath, true))
                         {
@@ -311,8 +311,8 @@ namespace ConverterFWTool
                 }
                 else
                 {
-                    // If no process was started, the monitor task is released so it can end once
-                    // it gets past its wait for the subkey.
+                    // If no process was started, the monitor task is released so it stops waiting
+                    // for the subkey.
                     bUpdateFinish = true;
                 }
             }
