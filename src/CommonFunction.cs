@@ -241,10 +241,11 @@ namespace ConverterFWTool
                 {
                     lock (_logLocker)
                     {
-                        // Appends to the log file, creating it if absent.
+                        // Appends to the log file, creating it if absent. The write completes
+                        // here, inside the lock, before the writer is disposed.
                         using (System.IO.StreamWriter sw = new System.IO.StreamWriter(Startup.m_strLogFile, true))
                         {
-                            sw.WriteLineAsync(String.Format("[{0} {1} {2}] {3}", (strDateTime),
+                            sw.WriteLine(String.Format("[{0} {1} {2}] {3}", (strDateTime),
                                                                                 AppDomain.GetCurrentThreadId(),
                                                                                 strCategory, strLog));
                             break; // 如果成功寫入檔案，跳出迴圈
