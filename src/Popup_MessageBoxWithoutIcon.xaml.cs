@@ -61,8 +61,10 @@ namespace ConverterFWTool
                 messageboxButtonRight.DataContext = nIDRight;
             }
 
-            // ActualHeight is read inside the constructor, before any layout pass has run.
-            this.Height = Grid_Main.ActualHeight;
+            // No layout pass has run inside the constructor, so the grid is measured at the
+            // window's width and the window takes the height its content needs.
+            Grid_Main.Measure(new Size(this.Width, double.PositiveInfinity));
+            this.Height = Grid_Main.DesiredSize.Height;
         }
         
         /// <summary>
