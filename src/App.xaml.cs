@@ -15,8 +15,9 @@ namespace ConverterFWTool
                 base.OnStartup(e);
 
                 // English is merged first so that keys missing from a later dictionary still
-                // resolve; the MainWindow built here is never shown, and StartupUri opens its own
-                // window.
+                // resolve. The MainWindow built here is the only one: it shows itself (or, with
+                // -check, closes the app), and StartupUri is never applied, since Startup.Main
+                // runs the App without InitializeComponent.
                 var langRdDefault = Application.LoadComponent(new Uri("/ConverterFWTool;component/Lang/en.xaml", UriKind.Relative)) as ResourceDictionary;
                 Application.Current.Resources.MergedDictionaries.Add(langRdDefault);
                 MainWindow oMainWindow = new MainWindow();
