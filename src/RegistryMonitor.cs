@@ -12,7 +12,7 @@ namespace ConverterFWTool
     public class RegistryMonitor : IDisposable
     {
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern bool RegNotifyChangeKeyValue(IntPtr hKey, bool bWatchSubtree, uint dwNotifyFilter, IntPtr hEvent, bool fAsynchronous);
+        private static extern int RegNotifyChangeKeyValue(IntPtr hKey, bool bWatchSubtree, uint dwNotifyFilter, IntPtr hEvent, bool fAsynchronous);
 
         private const uint REG_NOTIFY_CHANGE_NAME = 0x00000001;
         private const uint REG_NOTIFY_CHANGE_ATTRIBUTES = 0x00000002;
@@ -40,14 +40,17 @@ namespace ConverterFWTool
 
         /// <summary>
         /// The call waits until a change occurs, so Stop only takes effect after the next change
-        /// arrives.
+        /// arrives. A failed call (it returns a Win32 error code, 0 on success), such as on a
+        /// closed or deleted key, or a wake-up after Stop ends the loop without raising
+        /// RegistryChanged.
         /// </summary>
         private void MonitorRegistry()
         {
             IntPtr keyHandle = registryKey.Handle.DangerousGetHandle();
             while (!stopMonitoring)
             {
-                RegNotifyChangeKeyValue(keyHandle, true, REG_NOTIFY_CHANGE_LAST_SET, IntPtr.Zero, false);
+                if (0 != RegNotifyChangeKeyValue(keyHandle, true, REG_NOTIFY_CHANGE_LAST_SET, IntPtr.Zero, false) || stopMonitoring)
+                    break;
 
                 RegistryChanged?.Invoke(this, EventArgs.Empty);
             }
