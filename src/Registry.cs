@@ -38,7 +38,7 @@ namespace ConverterFWTool
 
         /// <summary>
         /// A value that cannot be converted to int throws, which is caught, so the method returns
-        /// false.
+        /// false; the key is closed before the conversion.
         /// </summary>
         public static bool GetRegistryValueCU(string strSubKey, string strValueName, ref int nResult)
         {
@@ -48,9 +48,9 @@ namespace ConverterFWTool
                 if (key != null)
                 {
                     object objResult = key.GetValue(strValueName);
+                    key.Close();
                     if (objResult != null)
                         nResult = Convert.ToInt32(objResult);
-                    key.Close();
                 }
                 else
                 {
@@ -100,9 +100,9 @@ namespace ConverterFWTool
                 if (key != null)
                 {
                     object objResult = key.GetValue(strValueName);
+                    key.Close();
                     if (objResult != null)
                         nResult = Convert.ToInt32(objResult);
-                    key.Close();
                 }
                 else
                 {
@@ -200,11 +200,14 @@ namespace ConverterFWTool
         {
             try
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSubKey, true);
-                if (key != null)
+                // The using closes the key even when DeleteValue throws for a missing value.
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSubKey, true))
                 {
-                    key.DeleteValue(strValueName);
-                    key.Close();
+                    if (key != null)
+                    {
+                        key.DeleteValue(strValueName);
+                        key.Close();
+                    }
                 }
             }
             catch
