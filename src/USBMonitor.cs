@@ -86,7 +86,7 @@ namespace ConverterFWTool
                                 if (item.nDevicesFound != countFound)
                                 {
                                     item.nDevicesFound = countFound;
-                                    USBDeviceChangeEvent(item.DeviceName, item.nDevicesFound);
+                                    USBDeviceChangeEvent?.Invoke(item.DeviceName, item.nDevicesFound);
                                 }
                             }
                         }
@@ -108,7 +108,7 @@ namespace ConverterFWTool
                                 {
                                     item.strCOM = strCom;
                                     item.bDevicesFound = bFound;
-                                    USBDeviceComEvent(item.DeviceName, item.bDevicesFound, item.strCOM);
+                                    USBDeviceComEvent?.Invoke(item.DeviceName, item.bDevicesFound, item.strCOM);
                                 }
                             }
                         }
