@@ -229,8 +229,9 @@ namespace ConverterFWTool
             {
                 if (disposing)
                 {
-                    // The static events hold a reference to this instance until these handlers are
-                    // removed. Until then, the finalizer cannot run.
+                    // The static events and the static timer hold a reference to this instance
+                    // until these handlers are removed. Until then, the finalizer cannot run.
+                    FakeProgressTimer.Elapsed -= FakeProgressTimer_Elapsed;
                     FWUpdateHelper.FWUpdatingStatusEvent -= FWUpdateHelper_FWUpdatingStatusEvent;
                     FWUpdateHelper.FWCheckingStatusEvent -= FWUpdateHelper_FWCheckingStatusEvent;
                     handle.Dispose();
