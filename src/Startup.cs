@@ -193,7 +193,7 @@ namespace ConverterFWTool
             try
             {
                 // The parent culture is used, so "zh-TW" arrives here as "zh-Hant" and "es-US" as
-                // "es".
+                // "es"; US Spanish is therefore told apart by the UI culture's own name.
                 CultureInfo ci = CultureInfo.CurrentUICulture.Parent;
                 string strValue = string.Empty;
 
@@ -239,7 +239,7 @@ namespace ConverterFWTool
                 }
                 else if (ci.TwoLetterISOLanguageName == "es")
                 {
-                    if (ci.Name == "es-US")
+                    if (CultureInfo.CurrentUICulture.Name == "es-US")
                     {
                         sys_language = "es-US";
                     }
