@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ConverterFWTool
@@ -270,11 +271,12 @@ namespace ConverterFWTool
                                 WriteLogSimple("Start to monitor update progress");
 
                                 // This loop holds the key and the monitor open until the main
-                                // thread sets bUpdateFinish after the tool exits.
+                                // thread sets bUpdateFinish after the tool exits. The flag is read
+                                // with Volatile.Read so the check is not hoisted out of the loop.
                                 do
                                 {
                                 }
-                                while (false == bUpdateFinish);
+                                while (false == Volatile.Read(ref bUpdateFinish));
 
                                 monitor.Stop();
                                 WriteLogSimple("Stop to monitor update progress");
