@@ -133,10 +133,10 @@ namespace ConverterFWTool
         /// <summary>
         /// 資料夾刪除(含其中所有檔案)
         /// </summary>
-        /// <param name="filePath">資料夾的完整路徑</param>
+        /// <param name="directoryPath">資料夾的完整路徑</param>
         /// <param name="PIDs">需先將PID刪除輸入此PID-List</param>
         /// <returns></returns>
-        public static bool DeleteFile(string filePath, List<int> PIDs = null)
+        public static bool DeleteDirectory(string directoryPath, List<int> PIDs = null)
         {
             try
             {
@@ -149,8 +149,8 @@ namespace ConverterFWTool
                 }
 
                 // A missing folder counts as success; any delete error returns false.
-                if (Directory.Exists(filePath))
-                    Directory.Delete(filePath, true);
+                if (Directory.Exists(directoryPath))
+                    Directory.Delete(directoryPath, true);
             }
             catch (Exception ex)
             {

@@ -34,7 +34,7 @@ namespace ConverterFWTool
         private const int FAKE_PROGRESS_INIT = 10;
 
         /// <summary>
-        /// Process IDs collected here are handed to DeleteFile when the temp folder is removed on
+        /// Process IDs collected here are handed to DeleteDirectory when the temp folder is removed on
         /// close; the list is static and shared by every caller.
         /// </summary>
         static List<int> _lsToolsProccess = new List<int>();
@@ -74,7 +74,7 @@ namespace ConverterFWTool
                 try
                 {
                     //備份舊的Tools資料夾
-                    CommonFunction.DeleteFile(Startup.m_strTempDirectory);
+                    CommonFunction.DeleteDirectory(Startup.m_strTempDirectory);
                     CommonFunction.CopyDirectory(Startup.m_strToolsDirectory, Startup.m_strTempDirectory, null, true);
 
                     //準備FW更新檔
@@ -363,7 +363,7 @@ namespace ConverterFWTool
                         WriteLogSimple("Remove tools temp folder");
                         Task a = Task.Run(() =>
                         {
-                            CommonFunction.DeleteFile(Startup.m_strTempDirectory, lsToolsProcess);
+                            CommonFunction.DeleteDirectory(Startup.m_strTempDirectory, lsToolsProcess);
                         });
 
                         WriteLogSimple("Dispose usb monitor");

@@ -39,15 +39,15 @@ namespace ConverterFWTool.Tests
         }
 
         [Fact]
-        public void DeleteFileRemovesTheFolder()
+        public void DeleteDirectoryRemovesTheFolder()
         {
             string strFolder = Path.Combine(strTemp, "WSKUpdateTool");
             Directory.CreateDirectory(Path.Combine(strFolder, "Bin"));
             File.WriteAllText(Path.Combine(strFolder, "Bin", "Version.ini"), "[Version]");
 
-            Assert.True(CommonFunction.DeleteFile(strFolder));
+            Assert.True(CommonFunction.DeleteDirectory(strFolder));
             Assert.False(Directory.Exists(strFolder));
-            Assert.True(CommonFunction.DeleteFile(strFolder));
+            Assert.True(CommonFunction.DeleteDirectory(strFolder));
         }
 
         [Fact]
