@@ -63,7 +63,7 @@ namespace ConverterFWTool
 
                 ////Monitor System Event
                 USBMonitor.USBDeviceComEvent += USBMonitor_USBDeviceComEvent;
-                USBMonitor.USBDeviceChangeEvent += USBMonitor_USBDeviceChangeEvent1;
+                USBMonitor.USBDeviceChangeEvent += USBMonitor_USBDeviceChangeEvent;
 
                 usbMonitor = new USBMonitor();
                 usbMonitor.RegisterDevice("SUEConverter", "1A86", "55D3");
@@ -127,8 +127,8 @@ namespace ConverterFWTool
                     // Firmware Version line when a port is found.
                     if (string.IsNullOrEmpty(strVersion))
                     {
-                        Console.WriteLine($"Current Firmware Version: ");
-                        WriteLogSimple($"Console WriteLine => Current Firmware Version: ");
+                        Console.WriteLine("Current Firmware Version: ");
+                        WriteLogSimple("Console WriteLine => Current Firmware Version: ");
                         return;
                     }
 
@@ -321,7 +321,7 @@ namespace ConverterFWTool
         /// The count is turned into a connected flag: any count above zero means the headset is
         /// present.
         /// </summary>
-        private async void USBMonitor_USBDeviceChangeEvent1(string strDeviceName, int nDeviceFoundCount)
+        private async void USBMonitor_USBDeviceChangeEvent(string strDeviceName, int nDeviceFoundCount)
         {
             if ("Focus3_1.5".Equals(strDeviceName))
             {
@@ -330,7 +330,7 @@ namespace ConverterFWTool
                     Console.WriteLine("Find Focus3_1.5");
                     WriteLogSimple("Find Focus3_1.5");
 
-                    mainWindowViewModel.bHmdConnect = nDeviceFoundCount > 0 ? true : false;
+                    mainWindowViewModel.bHmdConnect = nDeviceFoundCount > 0;
                 }));
             }
         }
@@ -361,7 +361,7 @@ namespace ConverterFWTool
                         mainWindowViewModel.Dispose();
 
                         WriteLogSimple("Remove tools temp folder");
-                        Task a = Task.Run(() =>
+                        Task deleteTempFolder = Task.Run(() =>
                         {
                             CommonFunction.DeleteDirectory(Startup.m_strTempDirectory, lsToolsProcess);
                         });
@@ -413,8 +413,7 @@ namespace ConverterFWTool
         {
             foreach (KeyValuePair<ProgramState, System.Windows.Controls.Grid> item in mainWindowViewModel.GridState)
             {
-                ProgramState k = item.Key;
-                if (k.Equals(status))
+                if (item.Key.Equals(status))
                     item.Value.Visibility = System.Windows.Visibility.Visible;
                 else
                     item.Value.Visibility = System.Windows.Visibility.Hidden;
