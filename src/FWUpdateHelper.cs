@@ -126,13 +126,11 @@ namespace ConverterFWTool
             try
             {
                 string strRegData = "HKEY_CURRENT_USER\\SOFTWARE\\RensaRa\\WSKUpdateTool";
-                string strSubRegPath = "";
-                strSubRegPath = "SOFTWARE\\RensaRa\\WSKUpdateTool";
+                string strSubRegPath = "SOFTWARE\\RensaRa\\WSKUpdateTool";
 
-                string strArguments = string.Empty;
                 // The tool receives the port, the mode and the full registry path where it writes
                 // its results.
-                strArguments = string.Format("{0} {1} {2}", strCom, "-Check", strRegData);
+                string strArguments = string.Format("{0} {1} {2}", strCom, "-Check", strRegData);
 
                 // Values are cleared before the tool runs so a FirmwareVersion left by an earlier
                 // run is never read as this run's result.
@@ -228,8 +226,7 @@ namespace ConverterFWTool
                 strSubRegPath = "SOFTWARE\\RensaRa\\WSKUpdateTool";
                 strMonitorKey = "UpdateProgress";
 
-                string strArguments = string.Empty;
-                strArguments = string.Format("{0} {1} {2}", strCom, "-Update", strRegData);
+                string strArguments = string.Format("{0} {1} {2}", strCom, "-Update", strRegData);
 
                 Registry.DeleteRegistrySubKeyValueCU(strSubRegPath);
                 WriteLogSimple("Delete registry subkey value: " + strSubRegPath);
@@ -340,11 +337,9 @@ namespace ConverterFWTool
             {
                 string strRegData = "HKEY_CURRENT_USER\\SOFTWARE\\RensaRa\\WSKUpdateTool";
                 
-                string strSubRegPath = "";
-                strSubRegPath = "SOFTWARE\\RensaRa\\WSKUpdateTool";
+                string strSubRegPath = "SOFTWARE\\RensaRa\\WSKUpdateTool";
 
-                string strArguments = string.Empty;
-                strArguments = string.Format("{0} {1} {2}", strCom, "-Check", strRegData);
+                string strArguments = string.Format("{0} {1} {2}", strCom, "-Check", strRegData);
 
                 // Old values are cleared first so a version from an earlier run is not returned.
                 Registry.DeleteRegistrySubKeyValueCU(strSubRegPath);
