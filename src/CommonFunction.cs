@@ -228,7 +228,7 @@ namespace ConverterFWTool
         {
             // The timestamp is taken once before retries, so a retried line keeps its first
             // attempt time.
-            string strDateTime = String.Format(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) ?? "";
+            string strDateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             int maxRetryCount = 5; // 設定最大重試次數
             int retryDelayMilliseconds = 1000; // 設定每次重試之間的延遲時間（毫秒）
@@ -245,7 +245,7 @@ namespace ConverterFWTool
                         // here, inside the lock, before the writer is disposed.
                         using (System.IO.StreamWriter sw = new System.IO.StreamWriter(Startup.m_strLogFile, true))
                         {
-                            sw.WriteLine(String.Format("[{0} {1} {2}] {3}", (strDateTime),
+                            sw.WriteLine(String.Format("[{0} {1} {2}] {3}", strDateTime,
                                                                                 AppDomain.GetCurrentThreadId(),
                                                                                 strCategory, strLog));
                             break; // 如果成功寫入檔案，跳出迴圈
@@ -273,7 +273,7 @@ namespace ConverterFWTool
         {
             // The timestamp is taken once before retries, so a retried line keeps its first
             // attempt time.
-            string strDateTime = String.Format(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) ?? "";
+            string strDateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             int maxRetryCount = 5; // 設定最大重試次數
             int retryDelayMilliseconds = 1000; // 設定每次重試之間的延遲時間（毫秒）
@@ -290,7 +290,7 @@ namespace ConverterFWTool
                         // before another thread writes.
                         using (System.IO.StreamWriter sw = new System.IO.StreamWriter(Startup.m_strLogFile, true))
                         {
-                            sw.WriteLine(String.Format("[{0} {1} {2}] {3}", (strDateTime),
+                            sw.WriteLine(String.Format("[{0} {1} {2}] {3}", strDateTime,
                                                                             AppDomain.GetCurrentThreadId(),
                                                                             strCategory, strLog));
                         }
