@@ -217,8 +217,7 @@ namespace ConverterFWTool
                     Match match = Regex.Match(ports.FirstOrDefault(), pattern);
                     if (match.Success)
                     {
-                        string comPort = match.Groups[1].Value;
-                        return comPort;
+                        return match.Groups[1].Value;
                     }
                 }
             }
